@@ -1,4 +1,4 @@
-namespace DrareVio
+namespace DrareVio.Office.FormRegion
 {
     [System.ComponentModel.ToolboxItem(false)]
     partial class BellalioMailFormRegion : Microsoft.Office.Tools.Outlook.FormRegionBase
@@ -44,7 +44,7 @@ namespace DrareVio
             public BellalioMailFormRegionFactory()
             {
                 this._Manifest = DrareVio.Globals.Factory.CreateFormRegionManifest();
-                DrareVio.BellalioMailFormRegion.InitializeManifest(this._Manifest);
+                BellalioMailFormRegion.InitializeManifest(this._Manifest);
                 this.FormRegionInitializing += this.BellalioMailFormRegionFactory_FormRegionInitializing;
             }
 
@@ -60,7 +60,7 @@ namespace DrareVio
             [System.Diagnostics.DebuggerNonUserCode()]
             Microsoft.Office.Tools.Outlook.IFormRegion Microsoft.Office.Tools.Outlook.IFormRegionFactory.CreateFormRegion(Microsoft.Office.Interop.Outlook.FormRegion formRegion)
             {
-                DrareVio.BellalioMailFormRegion form = new DrareVio.BellalioMailFormRegion(formRegion);
+                BellalioMailFormRegion form = new BellalioMailFormRegion(formRegion);
                 form.Factory = this;
                 return form;
             }

@@ -8,7 +8,7 @@ using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using System.Reflection;
 
-namespace DrareVio
+namespace DrareVio.Office.FormRegion
 {
     partial class BellalioMailFormRegion
     {

@@ -6,6 +6,7 @@ using System.IO;
 using System.Windows.Forms;
 using System.Reflection;
 using DrareVio.Properties;
+using DrareVio.Office.Registry;
 using System.Drawing;
 
 namespace DrareVio
@@ -52,7 +53,7 @@ namespace DrareVio
                     }
                     // Reached only when encryption succeeded. After a failure or an exception the
                     // original draft stays.
-                    RealDeleter.getInstance().deleteMailItem(item, forceDelete: true);
+                    RealDeleter.getInstance().deleteMailItem(item, whenEncryptingSearchIfDeleteFails: true);
                     reader.release();
                 }
                 catch (Exception ex)

@@ -10,6 +10,11 @@ namespace DrareVio {
     public class DecryptCloser {
         private MailItem item;
         private bool hasRunOnce;
+        public DecryptCloser(MailItem item) {
+            this.item = item;
+            ((ItemEvents_10_Event)item).Close += new ItemEvents_10_CloseEventHandler(this.OnClose);
+            closersThatAreNotDone.Add(this);
+        }
         public void OnClose(ref bool Cancel) {
             if (this.hasRunOnce) {
                 return;

@@ -231,7 +231,7 @@ namespace DrareVio {
         }
         private static void AddAttachments(MailItemReader itemReader) {
             BellalioMailAPI.LogInfo("getting attachments");
-            string[] attachments = itemReader.getAttachments();
+            ArrayList attachments = itemReader.getAttachments();
             // All attachments of the encrypted item go to the native session, which decides what
             // to decrypt.
             foreach (string attPath in attachments) {

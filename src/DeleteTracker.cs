@@ -18,9 +18,14 @@ namespace DrareVio
     {
         private string watchSubject;
 
-        // these fields are never assigned to, and will always have their default values null
+        // deletedItems is never assigned to, and will always have its default value null
         private readonly MAPIFolder deletedItemsFolder;
         private readonly Items deletedItems;
+
+        public DeleteTracker(MAPIFolder deletedItemsFolder)
+        {
+            this.deletedItemsFolder = deletedItemsFolder;
+        }
 
         /// <summary>
         /// Deletes without the IMAP trash search.

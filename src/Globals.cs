@@ -5,6 +5,7 @@ namespace DrareVio
     using System.Windows.Forms;
     using Microsoft.VisualStudio.Tools.Applications.Runtime;
     using Microsoft.Office.Tools.Outlook;
+    using DrareVio.Office.Helpers;
     
     
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]

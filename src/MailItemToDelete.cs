@@ -2,8 +2,8 @@ using System;
 
 namespace DrareVio {
     /// <summary>
-    /// Arguments passed to the delete BackgroundWorker. RecipientAddress is never set by the
-    /// callers shown here.
+    /// Arguments passed to the delete BackgroundWorker. RecipientAddress is set only by
+    /// SendTracker.
     /// </summary>
     class MailItemToDelete
     {

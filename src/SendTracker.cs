@@ -16,6 +16,13 @@ namespace DrareVio
         private static Outlook.Items items;
         private static string sentFolderId;
 
+        public SendTracker(string sentFolderId)
+        {
+            SendTracker.sentFolderId = sentFolderId;
+            items = ThisAddIn.application.GetNamespace("MAPI").GetFolderFromID(sentFolderId).Items;
+            items.ItemAdd += new Outlook.ItemsEvents_ItemAddEventHandler(onItemAddCallback);
+        }
+
         public void onItemAddCallback(object o)
         {
             try
@@ -48,6 +55,27 @@ namespace DrareVio
                     fixSentItem(item);
                 }
             }
+        }
+
+        /// <summary>
+        /// Swaps the stored original back in, then searches the sent folder in the background for
+        /// the plain duplicate some IMAP servers add, read by the subject, the single recipient
+        /// and the creation time this copy had before the swap.
+        /// </summary>
+        private void fixSentItem(Outlook.MailItem item)
+        {
+            MailItemToDelete itemToDelete = new MailItemToDelete();
+            itemToDelete.Subject = item.Subject;
+            itemToDelete.RecipientAddress = item.Recipients[1].AddressEntry.Address;
+            itemToDelete.Date = item.CreationTime;
+            itemToDelete.FolderId = sentFolderId;
+
+            new SentItemAttachmentUtil().fixAttachment(item);
+
+            _worker = new BackgroundWorker();
+            _worker.DoWork += OnDoWork;
+            _worker.RunWorkerCompleted += OnRunWorkerCompleted;
+            _worker.RunWorkerAsync(itemToDelete);
         }
 
         private static void OnDoWork(object sender, DoWorkEventArgs e)
