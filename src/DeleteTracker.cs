@@ -42,7 +42,7 @@ namespace DrareVio
             // relied on and the cleanup searches need these values.
             string subject = item.Subject;
             bool isImapItem = (item.SendUsingAccount != null) && (item.SendUsingAccount.AccountType == OlAccountType.olImap);
-            string mailItemDraftFolderDeletedFrom = (item.Parent as Folder).StoreID;
+            string mailItemDraftFolderDeletedFrom = (item.Parent as Folder).EntryID;
             string mailItemDraftFolderName = (item.Parent as Folder).Name;
             string trashFolderId = null;
             // The trash folder is looked up while the item still exists, since the lookup reads

@@ -120,11 +120,8 @@ namespace Microsoft.Office.Interop.Outlook
 
         internal Store()
         {
-            StoreID = NewEntryID();
             PropertyAccessor = new PropertyAccessor();
         }
-
-        public string StoreID { get; private set; }
 
         public PropertyAccessor PropertyAccessor { get; private set; }
 
@@ -172,8 +169,6 @@ namespace Microsoft.Office.Interop.Outlook
         public string EntryID { get; private set; }
 
         public Store Store { get; private set; }
-
-        public string StoreID { get { return Store.StoreID; } }
 
         public Items Items { get; private set; }
 
