@@ -3,7 +3,8 @@
 // every stand-in object is a COM object to Mono: a class deriving from a member-less [ComImport]
 // class whose static constructor registers an object creation callback.
 // Inside such an object "this" is not the reference its callers hold: Self is that reference,
-// set by the creator through Own().
+// set by the creator through Own(). Outside it, reach members by plain member access: fields and
+// "?." (which the compiler turns into a direct call) bypass the proxy and read nothing useful.
 using System;
 using System.Runtime.InteropServices;
 
