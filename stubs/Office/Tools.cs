@@ -99,7 +99,7 @@ namespace Microsoft.Office.Tools.Outlook
 
         public FormRegionInitializingEventArgs CreateFormRegionInitializingEventArgs(object outlookItem, OutlookObjects.OlFormRegionMode formRegionMode, OutlookObjects.OlFormRegionSize formRegionSize, bool cancel)
         {
-            return new FormRegionInitializingEventArgs(outlookItem, cancel);
+            return new FormRegionInitializingEventArgs(cancel);
         }
     }
 
@@ -114,12 +114,9 @@ namespace Microsoft.Office.Tools.Outlook
 
     public class FormRegionInitializingEventArgs : CancelEventArgs
     {
-        internal FormRegionInitializingEventArgs(object outlookItem, bool cancel) : base(cancel)
+        internal FormRegionInitializingEventArgs(bool cancel) : base(cancel)
         {
-            OutlookItem = outlookItem;
         }
-
-        public object OutlookItem { get; private set; }
     }
 
     public delegate void FormRegionInitializingEventHandler(object sender, FormRegionInitializingEventArgs e);
@@ -135,9 +132,9 @@ namespace Microsoft.Office.Tools.Outlook
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class FormRegionNameAttribute : Attribute
     {
-        public FormRegionNameAttribute(string name) { Name = name; }
-
-        public string Name { get; private set; }
+        public FormRegionNameAttribute(string name)
+        {
+        }
     }
 
     public interface IFormRegion
