@@ -13,7 +13,7 @@ namespace Example
         [STAThread]
         private static void Main(string[] args)
         {
-            var outlook = new Outlook.Application(Environment.UserName + "@example.com");
+            var outlook = new Outlook.Application();
             outlook.Version = args.Length > 0 ? args[0] : "16.0.0.0";
             AddInLoader loader = AddInLoader.Load(typeof(DrareVio.ThisAddIn), outlook);
             Console.WriteLine("Outlook " + outlook.Version + ": add-in started");

@@ -29,7 +29,7 @@ namespace Tests
         public AddInFixture()
         {
             WriteKey(DateTime.Today.AddYears(1), "secret");
-            OutlookApp = new Outlook.Application(User);
+            OutlookApp = new Outlook.Application();
             StartupWork = new StartupWork(this);
             Loader = AddInLoader.Load(typeof(ThisAddIn), OutlookApp);
             Explorer = Loader.LoadRibbon("Microsoft.Outlook.Explorer");

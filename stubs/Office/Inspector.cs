@@ -91,16 +91,13 @@ namespace Microsoft.Office.Interop.Outlook
         }
     }
 
-    /// <summary>The Outlook side of one form region: the inspector and item it shows.</summary>
+    /// <summary>The Outlook side of one form region: the item it shows.</summary>
     public class FormRegion
     {
-        internal FormRegion(Inspector inspector, object item)
+        internal FormRegion(object item)
         {
-            Inspector = inspector;
             Item = item;
         }
-
-        public Inspector Inspector { get; private set; }
 
         public object Item { get; private set; }
     }

@@ -219,6 +219,13 @@ namespace Microsoft.Office.Interop.Outlook
             return !cancel;
         }
 
+        /// <summary>Sets both bodies as they are, without deriving one from the other.</summary>
+        internal void SetBodies(string plain, string html)
+        {
+            body = plain;
+            htmlBody = html;
+        }
+
         internal void FileIn(MAPIFolder folder)
         {
             if (EntryID == null)
@@ -239,8 +246,7 @@ namespace Microsoft.Office.Interop.Outlook
         {
             MailItem copy = Create(session, inspectors);
             copy.Subject = Subject;
-            copy.HTMLBody = htmlBody;
-            copy.Body = body;
+            copy.SetBodies(body, htmlBody);
             copy.BodyFormat = BodyFormat;
             copy.MessageClass = MessageClass;
             copy.Importance = Importance;

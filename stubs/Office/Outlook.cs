@@ -40,7 +40,7 @@ namespace Microsoft.Office.Interop.Outlook
         private readonly Explorer explorer = new Explorer();
         private readonly Inspectors inspectors = new Inspectors();
 
-        public Application(string smtpAddress)
+        public Application()
         {
             Version = "16.0.0.0";
             Store store = new Store();
@@ -60,7 +60,7 @@ namespace Microsoft.Office.Interop.Outlook
             string sentId = store.GetDefaultFolder(OlDefaultFolders.olFolderSentMail).EntryID;
             store.PropertyAccessor.SetProperty(SentItemsEntryIdProperty,
                 Enumerable.Range(0, sentId.Length / 2).Select(i => Convert.ToByte(sentId.Substring(i * 2, 2), 16)).ToArray());
-            session = new NameSpace(store, new Account(smtpAddress, store), inspectors);
+            session = new NameSpace(store, new Account(store));
         }
 
         public string Version { get; set; }
@@ -82,25 +82,22 @@ namespace Microsoft.Office.Interop.Outlook
     {
         static NameSpace() { ExtensibleClassFactory.RegisterObjectCreationCallback(NewUnknown); }
 
-        internal NameSpace(Store store, Account account, Inspectors inspectors)
-        {
-            DefaultStore = store;
-            Account = account;
-            Inspectors = inspectors;
-        }
+        private readonly Store store;
 
-        public Store DefaultStore { get; private set; }
+        internal NameSpace(Store store, Account account)
+        {
+            this.store = store;
+            Account = account;
+        }
 
         /// <summary>The profile's one account (the stand-in has no Accounts collection).</summary>
         public Account Account { get; private set; }
 
-        internal Inspectors Inspectors { get; private set; }
-
-        public MAPIFolder GetDefaultFolder(OlDefaultFolders FolderType) { return DefaultStore.GetDefaultFolder(FolderType); }
+        public MAPIFolder GetDefaultFolder(OlDefaultFolders FolderType) { return store.GetDefaultFolder(FolderType); }
 
         public MAPIFolder GetFolderFromID(string EntryIDFolder, object EntryIDStore = null)
         {
-            MAPIFolder found = DefaultStore.FindFolder(EntryIDFolder);
+            MAPIFolder found = store.FindFolder(EntryIDFolder);
             if (found == null)
                 throw new COMException("The operation failed. An object could not be found.");
             return found;
@@ -257,14 +254,11 @@ namespace Microsoft.Office.Interop.Outlook
     {
         static Account() { ExtensibleClassFactory.RegisterObjectCreationCallback(NewUnknown); }
 
-        internal Account(string smtpAddress, Store deliveryStore)
+        internal Account(Store deliveryStore)
         {
-            SmtpAddress = smtpAddress;
             DeliveryStore = deliveryStore;
             AccountType = OlAccountType.olPop3;
         }
-
-        public string SmtpAddress { get; private set; }
 
         public OlAccountType AccountType { get; set; }
 

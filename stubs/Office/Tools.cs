@@ -289,7 +289,7 @@ namespace Microsoft.Office.Tools.Outlook
                 if (!forItem || factory.Manifest.FormRegionType != FormRegionType.Adjoining
                     || !factory.IsDisplayedForItem(item, OutlookObjects.OlFormRegionMode.olFormRegionRead, OutlookObjects.OlFormRegionSize.olFormRegionTypeAdjoining))
                     continue;
-                var region = (FormRegionBase)factory.CreateFormRegion(new OutlookObjects.FormRegion((OutlookObjects.Inspector)inspector, item));
+                var region = (FormRegionBase)factory.CreateFormRegion(new OutlookObjects.FormRegion(item));
                 formRegions.Add(new KeyValuePair<object, FormRegionBase>(inspector, region));
                 opened.Add(region);
             }
