@@ -87,9 +87,8 @@ namespace DrareVio
 
         public static void writeFile(string path, string data)
         {
-            // ASCIIEncoding turns every non-ASCII character into '?', while readFile decodes as
-            // Windows-1252, so text written here and read back can differ.
-            byte[] bytes = new ASCIIEncoding().GetBytes(data.ToCharArray());
+            // Written in Windows-1252, the encoding readFile decodes.
+            byte[] bytes = Encoding.GetEncoding("Windows-1252").GetBytes(data.ToCharArray());
             File.WriteAllBytes(path, bytes);
         }
 

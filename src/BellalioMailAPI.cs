@@ -16,6 +16,8 @@ namespace DrareVio
        /// </summary>
        protected static string sessionId = null;
 
+       private static string nativeError;
+
        private const int OPTION_KEY_LOCATION = 0;
        private const int OPTION_ONLY_PLAINTEXT = 1;
        private const int OPTION_ALWAYS_SAVE = 2;
@@ -116,6 +118,7 @@ namespace DrareVio
        protected static void setup()
        {
            LogInfo("BellalioMailAPI::setup() - begin");
+           nativeError = null;
 
            // A session is started only once, but beginSetup runs on every call.
            if (sessionId == null)
@@ -150,10 +153,24 @@ namespace DrareVio
            System.Windows.Forms.MessageBox.Show("The BellalioMail key you used has expired. Contact DalreRen Customer Support for additional options.", "BellalioMail", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
        }
 
+       /// <summary>
+       /// Keeps the error for throwNativeError: an exception must not unwind through the native
+       /// library that invoked this callback.
+       /// </summary>
        public static void errorCallback(string error)
        {
-           // This throws inside a callback invoked from native code.
-           throw new Exception("BellalioMail has encountered an error:\n\n" + error);
+           nativeError = "BellalioMail has encountered an error:\n\n" + error;
+       }
+
+       /// <summary>
+       /// Called once a native call has returned; throws the error it reported, if any.
+       /// </summary>
+       protected static void throwNativeError()
+       {
+           string error = nativeError;
+           nativeError = null;
+           if (error != null)
+               throw new Exception(error);
        }
 
        public static string getKeyLocation()
@@ -174,9 +191,11 @@ namespace DrareVio
                    // throw, which is logged and treated as false.
                    if ((mailOptions = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Office\\12.0\\Outlook\\Options\\Mail")) != null)
                    {
-                       if ((int)mailOptions.GetValue("ReadAsPlain") == 1)
-                           retVal = true;
-                       mailOptions.Close();
+                       using (mailOptions)
+                       {
+                           if ((int)mailOptions.GetValue("ReadAsPlain") == 1)
+                               retVal = true;
+                       }
                    }
                }
                catch (Exception anException)

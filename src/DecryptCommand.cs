@@ -223,6 +223,7 @@ namespace DrareVio {
                 readItem = itemReader.getMailItem();
                 BellalioMailAPI.LogInfo("calling decrypt");
                 decrypt(BellalioMailAPI.sessionId);
+                throwNativeError();
             } catch (System.Exception e) {
                 logException(e);
                 // Logged and rethrown, so the caller still sees the failure.

@@ -154,7 +154,9 @@ namespace DrareVio
                     messagesSent = 0;
                     encryptedMailItems.Clear();
                     BellalioMailAPI.LogInfo("");
-                    if (!encrypt(BellalioMailAPI.sessionId))
+                    bool encrypted = encrypt(BellalioMailAPI.sessionId);
+                    throwNativeError();
+                    if (!encrypted)
                     {
                         BellalioMailAPI.LogInfo("encryption did not occur");
                         itemReader.unbrandBody();

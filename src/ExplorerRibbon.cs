@@ -47,7 +47,7 @@ namespace DrareVio
 
 		private void AboutButton_Click(object sender, RibbonControlEventArgs e)
 		{
-			((dynamic)ThisAddIn.application.ActiveInspector().CurrentItem).Close(OlInspectorClose.olDiscard);
+            MenuActions.onAbout();
 		}
 	}
 

@@ -19,7 +19,8 @@ namespace DrareVio
 			get {
 				string key = OfficePath + getOlVersion() + OutlookMsgPath;
 				// A missing key or missing value reads as false.
-				return getRegistryValueAsBoolean(Registry.CurrentUser.OpenSubKey(key), DisableReadingPaneCompose);
+				using (RegistryKey regKey = Registry.CurrentUser.OpenSubKey(key))
+					return getRegistryValueAsBoolean(regKey, DisableReadingPaneCompose);
 			}
 			set {
 				string key = OfficePath + getOlVersion() + OutlookMsgPath;
@@ -28,6 +29,7 @@ namespace DrareVio
 				RegistryKey regKey = Registry.CurrentUser.OpenSubKey(key, true);
 				if (regKey != null) {
 					regKey.SetValue(DisableReadingPaneCompose, value ? 1 : 0);
+					regKey.Close();
 				}
 			}
 		}

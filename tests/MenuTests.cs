@@ -52,6 +52,14 @@ namespace Tests
                 Assert.Equal("DalreRen", about.Controls["labelCompanyName"].Text);
                 Assert.Contains("encrypts outgoing mail", about.Controls["textBoxDescription"].Text);
             }
+
+            // The designer ribbon's About button shows the same window and leaves an open message be.
+            var open = addIn.NewDraft("About " + Guid.NewGuid(), new[] { "ann@example.com" });
+            open.Display();
+            typeof(ExplorerRibbon).GetMethod("AboutButton_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new ExplorerRibbon(), new object[] { null, null });
+            Application.OpenForms.OfType<AboutBox>().Single().Dispose();
+            Assert.Same(open, addIn.OutlookApp.ActiveInspector().CurrentItem);
+            addIn.OutlookApp.ActiveInspector().Window.Close();
         }
 
         [Fact]

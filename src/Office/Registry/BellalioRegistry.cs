@@ -43,6 +43,7 @@ namespace DrareVio.Office.Registry
 
             if (value == null || !value.Equals("true"))
                 subKey.SetValue("runOnceCheck", "true");
+            subKey.Close();
 
             return (value != null && value.Equals("true"));
         }
@@ -59,12 +60,15 @@ namespace DrareVio.Office.Registry
             // Casts the stored value to int, so a non-DWORD value under this name throws.
             if ((int)(subKey.GetValue("DalreRen.DrareVio") ?? 0) != 1)
                 subKey.SetValue("DalreRen.DrareVio", 1, RegistryValueKind.DWord);
+            subKey.Close();
         }
 
         public static bool shouldShowPopoutDialog()
         {
             // A missing value counts as true, so the dialog shows until it is switched off.
-            string value = (string)getCurrentUserKey().GetValue("showPopoutDialog");
+            string value;
+            using (RegistryKey subKey = getCurrentUserKey())
+                value = (string)subKey.GetValue("showPopoutDialog");
 
             if (value != null)
                 value = value.ToLower();
@@ -77,7 +81,8 @@ namespace DrareVio.Office.Registry
         {
             // A bool is stored as the string "True" or "False"; the reader lowercases it before
             // comparing.
-            getCurrentUserWriteKey().SetValue("showPopoutDialog", value);
+            using (RegistryKey subKey = getCurrentUserWriteKey())
+                subKey.SetValue("showPopoutDialog", value);
         }
     }
 }
