@@ -36,10 +36,12 @@ namespace DrareVio {
             }
             try {
                 // Only items left as "IPM.Note" are kept; any other class, such as the decrypted
-                // message class, is deleted.
-                if (this.item.MessageClass != "IPM.Note") {
-                    RealDeleter.getInstance().deleteMailItem(this.item);
-                }
+                // message class, is deleted, on Outlook's main thread.
+                ThisAddIn.mainThread.Send(state => {
+                    if (this.item.MessageClass != "IPM.Note") {
+                        RealDeleter.getInstance().deleteMailItem(this.item);
+                    }
+                }, null);
             } catch (System.Exception e) {
                 BellalioMailAPI.logException(e);
             }

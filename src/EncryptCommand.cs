@@ -149,9 +149,10 @@ namespace DrareVio
                     }
                     BellalioMailAPI.LogInfo("all attachments added");
 
-                    // Counters are reset just before encrypt, because the processed callbacks that
-                    // run during encrypt depend on them.
+                    // Counters and the sent folder are reset just before encrypt, because the
+                    // processed callbacks that run during encrypt depend on them.
                     messagesSent = 0;
+                    sentFolderId = null;
                     encryptedMailItems.Clear();
                     BellalioMailAPI.LogInfo("");
                     bool encrypted = encrypt(BellalioMailAPI.sessionId);

@@ -82,7 +82,7 @@ namespace DrareVio {
                 deleteSearchInfo.ErrorWhenNotFound = errorWhenNotFound;
 
                 _deletedItemsWorker = new BackgroundWorker();
-                _deletedItemsWorker.DoWork += OnDoWork;
+                _deletedItemsWorker.DoWork += (worker, work) => ThisAddIn.mainThread.Send(state => OnDoWork(worker, work), null);
                 _deletedItemsWorker.RunWorkerCompleted += OnRunWorkerCompleted;
                 _deletedItemsWorker.RunWorkerAsync(deleteSearchInfo);
             } else {
@@ -96,19 +96,25 @@ namespace DrareVio {
 
         private void OnRunWorkerCompleted(Object sender, RunWorkerCompletedEventArgs e) {
             BellalioMailAPI.LogInfo("SendTracker::OnRunWorkerCompleted BackgroundWorker done");
+            if (e.Error != null) {
+                BellalioMailAPI.logException(e.Error);
+            }
             // Clears the reference after any run, including one that threw in DoWork.
             _deletedItemsWorker = null;
         }
 
         /// <summary>
-        /// Runs on a worker thread. Each subject is tried 10 times for the first subject and 2
-        /// times for each later one, with a 1.5 s sleep after each try. For example, three subjects
-        /// take up to (10+2+2)×1.5 = 21 s.
+        /// Runs on a worker thread, which hands each Outlook call to Outlook's main thread. Each
+        /// subject is tried 10 times for the first subject and 2 times for each later one, with a
+        /// 1.5 s sleep after each try. For example, three subjects take up to (10+2+2)×1.5 = 21 s.
         /// </summary>
         private static void OnDoWorkMultiTry(Object sender, DoWorkEventArgs e) {
             MailItemToDelete deleteSearchInfo = (MailItemToDelete)e.Argument;
-            Outlook.NameSpace outlookNamespace = ThisAddIn.application.GetNamespace("MAPI");
-            Outlook.MAPIFolder folder = outlookNamespace.GetFolderFromID(deleteSearchInfo.FolderId);
+            Outlook.MAPIFolder folder = null;
+            ThisAddIn.mainThread.Send(state => {
+                Outlook.NameSpace outlookNamespace = ThisAddIn.application.GetNamespace("MAPI");
+                folder = outlookNamespace.GetFolderFromID(deleteSearchInfo.FolderId);
+            }, null);
 
             int backoff = 10;
             if (folder != null) {
@@ -118,20 +124,20 @@ namespace DrareVio {
                 List<String> subjectsToDelete = new List<string>();
                 int nextDelimPos = 0;
                 int startLoc = 0;
-                // The loop stops once IndexOf returns -1, and also when a separator is found at
-                // position 0, so a string that begins with the separator yields no subjects from
-                // the split.
+                // The loop stops once IndexOf returns -1; empty subjects between separators are
+                // skipped.
                 do {
                     nextDelimPos = remainingSubject.IndexOf(MULTISUBJECTSEPERATOR, startLoc);
                     if (nextDelimPos >= 0)
                     {
-                        subjectsToDelete.Add(remainingSubject.Substring(startLoc, nextDelimPos - startLoc));
+                        if (nextDelimPos > startLoc)
+                            subjectsToDelete.Add(remainingSubject.Substring(startLoc, nextDelimPos - startLoc));
                         startLoc = nextDelimPos + (MULTISUBJECTSEPERATOR.Length);
                     }
-                } while (nextDelimPos > 0);
+                } while (nextDelimPos >= 0);
 
                 // A string with no separator at all is treated as a single subject.
-                if (subjectsToDelete.Count == 0 && remainingSubject != String.Empty) subjectsToDelete.Add(remainingSubject);
+                if (startLoc == 0 && remainingSubject != String.Empty) subjectsToDelete.Add(remainingSubject);
                
                 // work up a list of subjects to try the delete process with.
                 foreach (string subjectString in subjectsToDelete)
@@ -140,20 +146,20 @@ namespace DrareVio {
                     // succeeds.
                     for (int i = 0; i < backoff && !completed; i++)
                     {
-                        findAndDeleteMultipleWithoutTracker(folder, subjectString, deleteSearchInfo.RecipientAddress, deleteSearchInfo.Date);
+                        ThisAddIn.mainThread.Send(state => findAndDeleteMultipleWithoutTracker(folder, subjectString, deleteSearchInfo.RecipientAddress, deleteSearchInfo.Date), null);
                         Thread.Sleep(1500); // Give BellalioORM some time to write
                     }
 
                     backoff = 2; // Change the backoff for the second one
                 }
                
-                Marshal.ReleaseComObject(folder);
+                ThisAddIn.mainThread.Send(state => Marshal.ReleaseComObject(folder), null);
             }
         }
 
         /// <summary>
-        /// Runs on a worker thread and makes a single attempt. The message box, when shown, is
-        /// raised from that thread.
+        /// Handed by the worker to Outlook's main thread, where it makes a single attempt and
+        /// raises the message box, when shown.
         /// </summary>
         private static void OnDoWork(Object sender, DoWorkEventArgs e) {
             MailItemToDelete deleteSearchInfo = (MailItemToDelete)e.Argument;
@@ -194,8 +200,11 @@ namespace DrareVio {
 
             foreach (Object item in folderItems) {
 
-                // A non-mail item becomes null here, and the next line would then throw.
+                // A non-mail item becomes null here and is skipped.
                 Outlook.MailItem folderMail = item as Outlook.MailItem;
+                if (folderMail == null) {
+                    continue;
+                }
 
                 BellalioMailAPI.LogInfo("DeleteTracker::getItemToDelete found Subject: " + folderMail.Subject + ", LastModDate: " + folderMail.LastModificationTime + ", Seeking ModDate: " + lastModTime);
 
@@ -207,8 +216,8 @@ namespace DrareVio {
                         folderMail.Delete();
                     } catch (Exception) {
                     }
-                    Marshal.ReleaseComObject(folderMail);
                 }
+                Marshal.ReleaseComObject(folderMail);
             }
 
             Marshal.ReleaseComObject(folderItems);
@@ -236,6 +245,9 @@ namespace DrareVio {
             foreach (Object item in folderItems) {
 
                 Outlook.MailItem folderMail = item as Outlook.MailItem;
+                if (folderMail == null) {
+                    continue;
+                }
 
                 BellalioMailAPI.LogInfo("DeleteTracker::getItemToDelete found Subject: " + folderMail.Subject + ", LastModDate: " + folderMail.LastModificationTime + ", Seeking ModDate: " + lastModTime);
 
@@ -246,6 +258,7 @@ namespace DrareVio {
                         deleteMailItem = folderMail;
                         break;
                 }
+                Marshal.ReleaseComObject(folderMail);
             }
 
             if (deleteMailItem != null) {

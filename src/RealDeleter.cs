@@ -59,13 +59,14 @@ namespace DrareVio
 
         public Outlook.MAPIFolder getDeleteFolder(Outlook.MailItem item)
         {
+            Outlook.MAPIFolder currentFolder = null;
             Outlook.Store store = null;
             Outlook.MAPIFolder deleteFolder = null;
             try
             {
                 // A null current folder throws here and is logged, so the method returns null
                 // rather than failing.
-                store = getCurrentFolder(item).Store;
+                store = (currentFolder = getCurrentFolder(item)).Store;
                 deleteFolder = store.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderDeletedItems);
             }
             catch (Exception e)
@@ -74,11 +75,15 @@ namespace DrareVio
             }
             finally
             {
-                // Store is released even on failure; the returned folder is not released and
-                // belongs to the caller.
+                // Store and current folder are released even on failure; the returned folder is not
+                // released and belongs to the caller.
                 if (store != null)
                 {
                     Marshal.ReleaseComObject(store);
+                }
+                if (currentFolder != null)
+                {
+                    Marshal.ReleaseComObject(currentFolder);
                 }
             }
 

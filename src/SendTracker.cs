@@ -78,33 +78,47 @@ namespace DrareVio
             _worker.RunWorkerAsync(itemToDelete);
         }
 
+        /// <summary>
+        /// Runs on a worker thread, which hands each Outlook call to Outlook's main thread.
+        /// </summary>
         private static void OnDoWork(object sender, DoWorkEventArgs e)
         {
             MailItemToDelete item = (MailItemToDelete)e.Argument;
-            Outlook.MAPIFolder folder = ThisAddIn.application.GetNamespace("MAPI").GetFolderFromID(item.FolderId);
+            Outlook.MAPIFolder folder = null;
+            ThisAddIn.mainThread.Send(state => folder = ThisAddIn.application.GetNamespace("MAPI").GetFolderFromID(item.FolderId), null);
 
             if (folder != null)
             {
                 bool foundit = false;
-                // Up to 10 tries with 1.5 s sleeps, about 13.5 s of waiting in all, giving the
-                // duplicate time to show up in the folder.
-                for (int i = 0; i < 10 && !foundit; i++)
+                try
                 {
-                    foundit = getItemToDelete(folder, item.Subject, item.RecipientAddress, item.Date);
-                    if (!foundit)
+                    // Up to 10 tries with 1.5 s sleeps, about 13.5 s of waiting in all, giving the
+                    // duplicate time to show up in the folder.
+                    for (int i = 0; i < 10 && !foundit; i++)
                     {
-                        Thread.Sleep(1500);
+                        ThisAddIn.mainThread.Send(state => foundit = getItemToDelete(folder, item.Subject, item.RecipientAddress, item.Date), null);
+                        if (!foundit)
+                        {
+                            Thread.Sleep(1500);
+                        }
                     }
                 }
-                // Folder is released only when lookup succeeded; a null folder skips the whole
-                // search.
-                Marshal.ReleaseComObject(folder);
+                finally
+                {
+                    // Folder is released only when lookup succeeded; a null folder skips the whole
+                    // search.
+                    ThisAddIn.mainThread.Send(state => Marshal.ReleaseComObject(folder), null);
+                }
             }
         }
 
         private void OnRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             BellalioMailAPI.LogInfo("SendTracker::OnRunWorkerCompleted BackgroundWorker done");
+            if (e.Error != null)
+            {
+                BellalioMailAPI.logException(e.Error);
+            }
             _worker = null;
         }
 

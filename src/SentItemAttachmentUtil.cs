@@ -120,9 +120,19 @@ namespace DrareVio
                 Outlook.MailItem mailItem = item as Outlook.MailItem;
                 if (mailItem != null)
                 {
-                    doAttachmentSwap(mailItem, sentItemRecord);
+                    try
+                    {
+                        doAttachmentSwap(mailItem, sentItemRecord);
 
-                    SentItemDAO.getInstance().delete(sentItemRecord);
+                        SentItemDAO.getInstance().delete(sentItemRecord);
+                    }
+                    catch (Exception e)
+                    {
+                        // A record that cannot be repaired is archived like one whose item is
+                        // gone, so it does not stop the records after it or come back every pass.
+                        BellalioMailAPI.logException(e);
+                        SentItemDAO.getInstance().archive(sentItemRecord);
+                    }
                 }
             }
         }

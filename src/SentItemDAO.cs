@@ -79,12 +79,14 @@ namespace DrareVio
         public List<SentItemRecord> getAll()
         {
             List<SentItemRecord> records = new List<SentItemRecord>();
-            // Each subfolder name is taken as a GUID; folders that fail the lookup add a null
-            // entry to the list and are moved to Rejected.
+            // Each subfolder name is taken as a GUID; folders that fail the lookup are left out of
+            // the list and moved to Rejected.
             foreach (DirectoryInfo directory in dataDir.EnumerateDirectories())
             {
                 string guid = directory.Name;
-                records.Add(lookupRecord(guid, dataDir));
+                SentItemRecord record = lookupRecord(guid, dataDir);
+                if (record != null)
+                    records.Add(record);
             }
 
             return records;

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Windows.Forms;
 using DrareVio.Office.Registry;
 using Outlook = Microsoft.Office.Interop.Outlook;
@@ -12,8 +13,15 @@ namespace DrareVio
         /// </summary>
         private Outlook.Inspectors inspectors;
 
+        /// <summary>
+        /// Outlook's main thread, the one thread its object model may be called on: background
+        /// searches hand their Outlook calls to it.
+        /// </summary>
+        internal static SynchronizationContext mainThread;
+
         private void ThisAddIn_Startup(object sender, System.EventArgs e)
         {
+            mainThread = new WindowsFormsSynchronizationContext();
             BellalioRegistry.initializeResiliency();
             if (!BellalioRegistry.RunOnceCheck())
             {

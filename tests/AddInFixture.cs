@@ -113,10 +113,14 @@ namespace Tests
             return shown;
         }
 
+        /// <summary>Waits as Outlook's main thread does: handling what background work hands it.</summary>
         public static bool WaitUntil(Func<bool> condition)
         {
             for (int i = 0; i < 300 && !condition(); i++)
+            {
+                Application.DoEvents();
                 Thread.Sleep(100);
+            }
             return condition();
         }
 
@@ -150,8 +154,18 @@ namespace Tests
                 File.WriteAllText(path, lines);
         }
 
+        /// <summary>Before the add-in is shut down, Outlook's main thread goes on handling what its
+        /// background searches hand it until they have all ended.</summary>
         public void Dispose()
         {
+            int max, available, io, running = Thread.CurrentThread.IsThreadPoolThread ? 1 : 0;
+            do
+            {
+                Application.DoEvents();
+                Thread.Sleep(100);
+                ThreadPool.GetMaxThreads(out max, out io);
+                ThreadPool.GetAvailableThreads(out available, out io);
+            } while (max - available > running);
             Loader.Shutdown();
         }
     }

@@ -134,23 +134,28 @@ namespace Tests
                 string subject = "Imap " + Guid.NewGuid();
                 var draft = addIn.NewDraft(subject, new string[0]);
                 draft.SendUsingAccount = addIn.OutlookApp.Session.Account;
-                draft.PropertyAccessor.SetProperty(DraftsTracking, "Earlier|;|");
+                draft.PropertyAccessor.SetProperty(DraftsTracking, "|;|Earlier|;|");
                 addIn.ClickCompose(draft, "EncryptButton");
-                Assert.Equal("Earlier|;|" + subject + "|;|", draft.PropertyAccessor.GetProperty(DraftsTracking));
+                Assert.Equal("|;|Earlier|;|" + subject + "|;|", draft.PropertyAccessor.GetProperty(DraftsTracking));
                 addIn.ClickCompose(draft, "EncryptButton");
-                Assert.Equal("Earlier|;|" + subject + "|;|", draft.PropertyAccessor.GetProperty(DraftsTracking));
+                Assert.Equal("|;|Earlier|;|" + subject + "|;|", draft.PropertyAccessor.GetProperty(DraftsTracking));
 
                 draft.Recipients.Add("ann@example.com");
                 var savedDraft = addIn.NewDraft(subject, new[] { "ann@example.com" });
                 var trashRemnant = addIn.NewDraft(subject, new[] { "ann@example.com" });
-                trashRemnant.Move(addIn.Folder(Outlook.OlDefaultFolders.olFolderDeletedItems));
+                var earlierRemnant = addIn.NewDraft("Earlier", new[] { "ann@example.com" });
+                var untitled = addIn.NewDraft("", new[] { "ann@example.com" });
+                foreach (var item in new[] { trashRemnant, earlierRemnant, untitled })
+                    item.Move(addIn.Folder(Outlook.OlDefaultFolders.olFolderDeletedItems));
                 Assert.Empty(addIn.ClickCompose(draft, "EncryptButton"));
 
-                Assert.Equal("Earlier|;|" + subject + "|;|", draft.PropertyAccessor.GetProperty(DraftsTracking));
+                Assert.Equal("|;|Earlier|;|" + subject + "|;|", draft.PropertyAccessor.GetProperty(DraftsTracking));
                 Assert.True(addIn.Folder(Outlook.OlDefaultFolders.olFolderDeletedItems).InAppFolderSyncObject);
                 Assert.True(AddInFixture.WaitUntil(() => addIn.Items(Outlook.OlDefaultFolders.olFolderDrafts, subject).Count == 0
                     && addIn.Items(Outlook.OlDefaultFolders.olFolderDeletedItems, subject).Count == 0));
                 Assert.Null(trashRemnant.Parent);
+                Assert.True(AddInFixture.WaitUntil(() => earlierRemnant.Parent == null));
+                Assert.NotNull(untitled.Parent);
                 Assert.Equal(subject + "delete", savedDraft.Subject);
             }
             finally

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Linq;
 using DrareVio;
 using Microsoft.Win32;
 using Xunit;
@@ -35,6 +37,41 @@ namespace Tests
 
             Assert.Null(SentItemDAO.getInstance().get(work.LostGuid));
             Assert.NotNull(SentItemDAO.getInstance().getFromArchive(work.LostGuid));
+        }
+
+        [Fact]
+        public void ARecordThatCannotBeReadOrRepairedDoesNotStopTheOthers()
+        {
+            string unreadable = Guid.NewGuid().ToString();
+            Directory.CreateDirectory(SentItemDAO.getDefaultLocation() + "\\Data\\" + unreadable);
+            var records = new[] { "no attachment", "repairable" }.Select(subject =>
+            {
+                var item = (Outlook.MailItem)addIn.OutlookApp.CreateItem(Outlook.OlItemType.olMailItem);
+                item.Subject = subject;
+                if (subject == "repairable")
+                    item.Attachments.Add(AddInFixture.TempFile("SecureMessage.bellalio", "payload"));
+                var record = new SentItemRecord
+                {
+                    BellalioGUID = Guid.NewGuid().ToString(),
+                    SentFolderId = addIn.Folder(Outlook.OlDefaultFolders.olFolderSentMail).EntryID,
+                    OriginalLocation = AddInFixture.TempFile("SecureMessage.bellalio", "original"),
+                    AttachmentName = "SecureMessage.bellalio",
+                    To = "ann@example.com;",
+                    Cc = "",
+                };
+                item.PropertyAccessor.SetProperty(AddInFixture.SentItemIdProperty, record.BellalioGUID);
+                item.Move(addIn.Folder(Outlook.OlDefaultFolders.olFolderSentMail));
+                SentItemDAO.getInstance().insert(record);
+                return Tuple.Create(item, record.BellalioGUID);
+            }).ToList();
+
+            new SentItemAttachmentUtil().checkForSentItemsThatNeedFixing();
+
+            Assert.Null(SentItemDAO.getInstance().get(records[0].Item2));
+            Assert.NotNull(SentItemDAO.getInstance().getFromArchive(records[0].Item2));
+            Assert.Equal("IPM.Note.BellalioMailWrapper", records[1].Item1.MessageClass);
+            Assert.Equal("original", AddInFixture.Text(records[1].Item1.Attachments[1]));
+            Assert.Null(SentItemDAO.getInstance().get(records[1].Item2));
         }
     }
 }
