@@ -72,8 +72,10 @@ namespace DrareVio.Office.FormRegion
                     originatingFolder);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(
                     mail);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(
-                    savedItem);
+                // After a failed move savedItem is mail itself, already released.
+                if (savedItem != mail)
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(
+                        savedItem);
 
                 MailItemReader.clear(entryId);
 

@@ -129,15 +129,18 @@ namespace DrareVio {
         }
         private static void addRtfContent(MailItem mailItem, string sender, string rtfBody, ref bool usePlainText) {
             BellalioMailAPI.LogInfo("using RTF");
+            string filePath = null;
+            Document doc = null;
+            Microsoft.Office.Interop.Word.Application app = null;
             try {
                 // if anything goes wrong, we can still display 
                 // with the plain text body
                 mailItem.BodyFormat = OlBodyFormat.olFormatHTML;
                 Inspector inspector = mailItem.GetInspector;
-                string filePath = BellalioIO.getTempRTFFile();
+                filePath = BellalioIO.getTempRTFFile();
                 BellalioIO.writeFile(filePath, rtfBody);
-                Document doc = inspector.WordEditor as Document;
-                Microsoft.Office.Interop.Word.Application app = doc.Application;
+                doc = inspector.WordEditor as Document;
+                app = doc.Application;
                 Microsoft.Office.Interop.Word.Selection selection = app.Selection;
 
                 if (selection == null) {
@@ -161,18 +164,26 @@ namespace DrareVio {
                     Marshal.ReleaseComObject(selection);
                 }
 
-                BellalioMailAPI.LogInfo("deleting file");
-                BellalioIO.deleteFile(filePath);
-                // release com references
-                Marshal.ReleaseComObject(app);
-                Marshal.ReleaseComObject(doc);
-
-                // collect the garbage
-                GC.Collect();
                 mailItem.HTMLBody = postpendHtmlMessage(mailItem.HTMLBody, sender);
             } catch (System.Exception e) {
                 BellalioMailAPI.logException(e);
                 usePlainText = true;
+            } finally {
+                // The decrypted file is deleted and the COM references released on every path.
+                if (filePath != null) {
+                    BellalioMailAPI.LogInfo("deleting file");
+                    BellalioIO.deleteFile(filePath);
+                }
+                // release com references
+                if (app != null) {
+                    Marshal.ReleaseComObject(app);
+                }
+                if (doc != null) {
+                    Marshal.ReleaseComObject(doc);
+                }
+
+                // collect the garbage
+                GC.Collect();
             }
         }
         private static void addPlainTextContent(MailItem mailItem, string sender, string plainTextBody) {

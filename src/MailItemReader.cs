@@ -361,10 +361,11 @@ namespace DrareVio
             {
                 foreach (Outlook.Attachment attachment in mailItem.Attachments)
                 {
-                    // Attachments are saved by file name only, so two attachments with the same
-                    // name overwrite the same temp file. On an exception, the files saved so far
-                    // are still returned.
-                    String tempFile = BellalioIO.getBellalioTempPath();
+                    // Each attachment is saved under its file name in a folder of its own, so two
+                    // attachments with the same name keep their own files. An exception is logged
+                    // and rethrown, so no caller goes on with a partial list.
+                    String tempFile = BellalioIO.getBellalioTempPath() + BellalioIO.getTempFileName() + "\\";
+                    Directory.CreateDirectory(tempFile);
                     tempFile += Path.GetFileName(attachment.FileName);
                     attachment.SaveAsFile(tempFile);
                     BellalioIO.makeWriteable(tempFile);
@@ -375,6 +376,7 @@ namespace DrareVio
             {
                 BellalioMailAPI.logerror("MailItemReader::getAttachments() there was an exception.");
                 BellalioMailAPI.logException(e);
+                throw;
             }
 
             return attachments;

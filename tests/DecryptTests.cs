@@ -46,6 +46,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AttachmentsThatShareAFileNameKeepTheirOwnContent()
+        {
+            string subject = "Two photos " + Guid.NewGuid();
+            var draft = addIn.NewDraft(subject, new[] { AddInFixture.User });
+            foreach (string text in new[] { "first", "second" })
+                draft.Attachments.Add(AddInFixture.TempFile("photo.txt", text));
+            Assert.Empty(addIn.ClickCompose(draft, "EncryptButton"));
+            var received = addIn.Items(Outlook.OlDefaultFolders.olFolderOutbox, subject).Single();
+            received.Move(addIn.Folder(Outlook.OlDefaultFolders.olFolderInbox));
+
+            var copy = OpenDecrypted(received);
+            Assert.Equal(new[] { "first", "second" }, copy.Attachments.Cast<Outlook.Attachment>().Select(AddInFixture.Text));
+        }
+
+        [Fact]
         public void ThePlainTextAndAlwaysSaveOptionsShapeTheCopy()
         {
             AddInFixture.WriteOptions("plainTextOnly=true\nalwaysSave=true\n");

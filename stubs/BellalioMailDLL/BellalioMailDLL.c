@@ -573,10 +573,12 @@ void decrypt(const char *id)
     int attachmentCount = get_count(&r);
     char **paths = calloc((size_t)attachmentCount + 1, sizeof(char *));
     char **names = calloc((size_t)attachmentCount + 1, sizeof(char *));
-    char *folder = attachmentCount > 0 ? new_temp_folder() : NULL;
-    int saved = attachmentCount == 0 || folder != NULL;
+    int saved = 1;
     for (int i = 0; i < attachmentCount; i++)
     {
+        /* a folder each, so attachments that share a name keep their own files */
+        char *folder = new_temp_folder();
+        saved = saved && folder != NULL;
         char *name = get_field(&r, NULL);
         char *content = get_field(&r, &length);
         char *local = unix_path(name);
@@ -587,8 +589,8 @@ void decrypt(const char *id)
         free(local);
         free(name);
         free(content);
+        free(folder);
     }
-    free(folder);
     free(data);
     int complete = r.ok && saved;
     if (complete && s->processed)
