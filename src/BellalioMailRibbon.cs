@@ -86,7 +86,7 @@ namespace DrareVio
                 // account type.
                 SentItemAttachmentUtil util = new SentItemAttachmentUtil();
                 string drafts = util.getSendingMailItemInDraftsTracking(item);
-                string eom = "|;|";
+                string eom = FindAndDeleteMailItem.MULTISUBJECTSEPERATOR;
                 if (drafts == null) drafts = "";
                 // Appends only a non-empty subject that differs from the last tracked one. For
                 // example, "A|;|" with subject "B" becomes "A|;|B|;|", while subject "A" leaves it
@@ -106,18 +106,18 @@ namespace DrareVio
         {
             string originalTrackingInfo = null;
 
-            // 3 is the length of the "|;|" separator. Input of 3 characters or fewer yields "",
-            // which never equals the non-empty subject checked by the caller.
-            if (trackedInfo.Length > 3)
+            // Input no longer than the separator yields "", which never equals the non-empty
+            // subject checked by the caller.
+            if (trackedInfo.Length > seperator.Length)
             {
-                originalTrackingInfo = trackedInfo.Substring(0, trackedInfo.Length - 3);
+                originalTrackingInfo = trackedInfo.Substring(0, trackedInfo.Length - seperator.Length);
                 int lastSepratorIndex = originalTrackingInfo.LastIndexOf(seperator);
                 // With a single segment no separator remains after trimming, so it is returned
                 // whole. "A|;|B|;|" gives "B"; "A|;|" gives "A".
                 if (lastSepratorIndex > 0)
                 {
-                    int len= originalTrackingInfo.Length;
-                    originalTrackingInfo = originalTrackingInfo.Substring(lastSepratorIndex + 3, len - (lastSepratorIndex + 3));
+                    originalTrackingInfo = originalTrackingInfo.Substring(lastSepratorIndex + seperator.Length,
+                        originalTrackingInfo.Length - (lastSepratorIndex + seperator.Length));
                 }
             }
             else

@@ -145,8 +145,7 @@ namespace DrareVio {
         public void delete(DeleteItemRecord aRecord) {
             try {
                 this.validateRecordForDelete(aRecord);
-                string sGUID = aRecord.BellalioGUID;
-                this.delete(sGUID);
+                this.delete(aRecord.BellalioGUID);
             } catch (System.Exception e) {
                 BellalioMailAPI.logerror("Exception in deleting a record in Delete DB");
                 BellalioMailAPI.logException(e);
@@ -161,8 +160,7 @@ namespace DrareVio {
                     BellalioMailAPI.logerror("Guid to delete [" + guid + "] is not valid. The Item is not being tracked.");
                     return;
                 }
-                DirectoryInfo dir = cleanDir;
-                string strDir = dir.FullName + @"\" + fileName(guid);
+                string strDir = cleanDir.FullName + @"\" + fileName(guid);
                 if (!File.Exists(strDir)) {
                     BellalioMailAPI.logerror("File [" + strDir + "] does not exist. The item is not being tracked.");
                     return;
@@ -185,8 +183,7 @@ namespace DrareVio {
             // File names are GUIDs, so each name can be looked up directly; any stray file in
             // Clean still yields a record.
             foreach (FileInfo fileInfo in cleanDir.EnumerateFiles()) {
-                string str1 = fileInfo.Name;
-                deleteItemRecordList.Add(this.lookupRecord(str1));
+                deleteItemRecordList.Add(this.lookupRecord(fileInfo.Name));
             }
             return deleteItemRecordList;
         }
@@ -281,7 +278,7 @@ namespace DrareVio {
             try {
                 BellalioMailAPI.LogInfo("Checking for deleted items to delete");
                 Outlook.NameSpace nameSpace = ThisAddIn.application.GetNamespace("MAPI");
-                Outlook.Items folderItems = ((NameSpace)nameSpace).GetFolderFromID(folderId)
+                Outlook.Items folderItems = nameSpace.GetFolderFromID(folderId)
                     .Items;
                 // The "/0x0000001f" suffix makes this a Unicode string property in the DASL
                 // filter. A GUID holding a quote would break the filter, but generateGUID never

@@ -7,7 +7,7 @@ namespace DrareVio
 	public partial class ExplorerRibbon : RibbonBase
 	{
         public ExplorerRibbon()
-            : base(((Microsoft.Office.Tools.Factory)Globals.Factory).GetRibbonFactory())
+            : base(Globals.Factory.GetRibbonFactory())
         {
             InitializeComponent();
         }

@@ -132,7 +132,7 @@ namespace DrareVio {
                     {
                         if (nextDelimPos > startLoc)
                             subjectsToDelete.Add(remainingSubject.Substring(startLoc, nextDelimPos - startLoc));
-                        startLoc = nextDelimPos + (MULTISUBJECTSEPERATOR.Length);
+                        startLoc = nextDelimPos + MULTISUBJECTSEPERATOR.Length;
                     }
                 } while (nextDelimPos >= 0);
 
@@ -195,9 +195,6 @@ namespace DrareVio {
 
             BellalioMailAPI.LogInfo("DeleteTracker::getItemToDelete Found " + folderItems.Count + " messages");
 
-            SentItemAttachmentUtil sentItemAttachmentUtil = new SentItemAttachmentUtil();
-
-
             foreach (Object item in folderItems) {
 
                 // A non-mail item becomes null here and is skipped.
@@ -238,9 +235,6 @@ namespace DrareVio {
             Outlook.Items folderItems = folder.Items.Restrict(subjectFilter);
 
             BellalioMailAPI.LogInfo("DeleteTracker::getItemToDelete Found " + folderItems.Count + " messages");
-
-            SentItemAttachmentUtil sentItemAttachmentUtil = new SentItemAttachmentUtil();
-
 
             foreach (Object item in folderItems) {
 
