@@ -160,9 +160,9 @@ namespace DrareVio {
                     BellalioMailAPI.logerror("Guid to delete [" + guid + "] is not valid. The Item is not being tracked.");
                     return;
                 }
-                string strDir = cleanDir.FullName + @"\" + fileName(guid);
-                if (!File.Exists(strDir)) {
-                    BellalioMailAPI.logerror("File [" + strDir + "] does not exist. The item is not being tracked.");
+                string recordPath = cleanDir.FullName + @"\" + fileName(guid);
+                if (!File.Exists(recordPath)) {
+                    BellalioMailAPI.logerror("File [" + recordPath + "] does not exist. The item is not being tracked.");
                     return;
                 }
                 FileInfo recordFile = new FileInfo(cleanDir.FullName + @"\" + fileName(guid));

@@ -148,14 +148,14 @@ namespace DrareVio
         private String getTrashFolderId(MailItem item)
         {
             String ret = null;
-            MAPIFolder tf = getTrashFolder(item);
-            if (tf != null)
+            MAPIFolder trashFolder = getTrashFolder(item);
+            if (trashFolder != null)
             {
                 // Sets the Deleted Items folder to be included in the application's folder
                 // synchronization before its EntryID is handed to the trash search.
-                tf.InAppFolderSyncObject = true;
-                ret = tf.EntryID;
-                Marshal.ReleaseComObject(tf);
+                trashFolder.InAppFolderSyncObject = true;
+                ret = trashFolder.EntryID;
+                Marshal.ReleaseComObject(trashFolder);
             }
 
             return ret;

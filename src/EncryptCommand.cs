@@ -387,23 +387,23 @@ namespace DrareVio
             rec.OriginalLocation = (String)attachments[0];
 
             rec.AttachmentName = (String)attachNames[0];
-            string to1 = "";
-            string cc1 = "";
+            string toList = "";
+            string ccList = "";
             // Recipient lists are stored joined by ';' with a trailing separator. For example
             // "a@x" and "b@y" become "a@x;b@y;", and an empty list gives "".
             foreach (string recip in toAr)
             {
-                to1 += recip;
-                to1 += ";";
+                toList += recip;
+                toList += ";";
             }
 
-            rec.To = to1;
+            rec.To = toList;
             foreach (string recip in ccAr)
             {
-                cc1 += recip;
-                cc1 += ";";
+                ccList += recip;
+                ccList += ";";
             }
-            rec.Cc = cc1;
+            rec.Cc = ccList;
 
             if (sentFolderId != null)
             {

@@ -196,16 +196,16 @@ namespace DrareVio
 
         public bool hasBCC()
         {
-            bool hasbeecc = false;
+            bool hasBcc = false;
             foreach (Outlook.Recipient recipient in mailItem.Recipients)
             {
                 if (recipient.Type == (int)Outlook.OlMailRecipientType.olBCC)
                 {
-                    hasbeecc = true;
+                    hasBcc = true;
                 }
             }
 
-            return hasbeecc;
+            return hasBcc;
         }
 
         /// <summary>
@@ -301,8 +301,8 @@ namespace DrareVio
             originalHtmlBody = mailItem.HTMLBody;
             int pos = originalHtmlBody.ToLower().IndexOf("</html>", StringComparison.Ordinal);
             if (pos > 0) {
-                String stuff = originalHtmlBody.Substring(0, pos);
-                mailItem.HTMLBody = stuff +
+                String bodyBeforeClosingTag = originalHtmlBody.Substring(0, pos);
+                mailItem.HTMLBody = bodyBeforeClosingTag +
                         "<div><span style='font-size:13.0pt;font-family:Arial;color:black;'>This message was secured by <span " +
                         " style='color:#0038A8;font-weight:800;font-family:Times New Roman;'>Bellalio</span><span " +
                         "style='color:#6D5E51;font-weight:800;font-family:Arial;'>Corp</span></div>" +

@@ -26,15 +26,15 @@ namespace DrareVio
         {
             // Each call wraps the item's deleted-items folder in a fresh DeleteTracker, so no
             // tracker state carries over between deletions.
-            getDeleteFolderofMailItem(item).firstDelete(item);
+            getDeleteTrackerOfMailItem(item).firstDelete(item);
         }
 
         public void deleteMailItem(Outlook.MailItem item, bool whenEncryptingSearchIfDeleteFails)
         {
-            getDeleteFolderofMailItem(item).firstDelete(item, whenEncryptingSearchIfDeleteFails);
+            getDeleteTrackerOfMailItem(item).firstDelete(item, whenEncryptingSearchIfDeleteFails);
         }
 
-        private DeleteTracker getDeleteFolderofMailItem(Outlook.MailItem item)
+        private DeleteTracker getDeleteTrackerOfMailItem(Outlook.MailItem item)
         {
             return new DeleteTracker(getDeleteFolder(item));
         }

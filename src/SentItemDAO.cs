@@ -301,15 +301,15 @@ namespace DrareVio
                 throw new Exception("cannot find bellalio attachment if guidFolder doesn't exist");
             }
 
-            FileInfo[] zixs = guidFolder.GetFiles("*.bellalio");
+            FileInfo[] attachments = guidFolder.GetFiles("*.bellalio");
 
-            if (zixs.Length < 1)
+            if (attachments.Length < 1)
             {
                 throw new Exception("cannot find bellalio attachment in directory: " + guidFolder.FullName);
             }
 
             // With several .bellalio files the first one returned by GetFiles is used.
-            return zixs[0].Name;
+            return attachments[0].Name;
         }
 
     }
