@@ -165,7 +165,7 @@ namespace DrareVio {
                     BellalioMailAPI.logerror("File [" + recordPath + "] does not exist. The item is not being tracked.");
                     return;
                 }
-                FileInfo recordFile = new FileInfo(cleanDir.FullName + @"\" + fileName(guid));
+                FileInfo recordFile = new FileInfo(recordPath);
                 recordFile.Delete();
             } catch (System.Exception e) {
                 BellalioMailAPI.logerror(

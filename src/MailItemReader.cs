@@ -364,7 +364,7 @@ namespace DrareVio
                     // Each attachment is saved under its file name in a folder of its own, so two
                     // attachments with the same name keep their own files. An exception is logged
                     // and rethrown, so no caller goes on with a partial list.
-                    String tempFile = BellalioIO.getBellalioTempPath() + BellalioIO.getTempFileName() + "\\";
+                    String tempFile = BellalioIO.getTempFile() + "\\";
                     Directory.CreateDirectory(tempFile);
                     tempFile += Path.GetFileName(attachment.FileName);
                     attachment.SaveAsFile(tempFile);
